@@ -19,10 +19,10 @@ namespace BraroTix
 
         private const string loggerSource = "OrientationSystemState";
         /// <summary>
-        /// Static, so it is shared by every instance; a Set from one instance's stop can end
-        /// another instance's polling.
+        /// Belongs to the instance, so one instance's stop or dispose never touches another
+        /// instance's polling.
         /// </summary>
-        private static AutoResetEvent mStopEvent = new AutoResetEvent(false);
+        private readonly AutoResetEvent mStopEvent = new AutoResetEvent(false);
         private SimpleOrientationSensor mSimpleSensor;
         private Thread mThread;
         private ILogger mLogger;
@@ -112,6 +112,8 @@ namespace BraroTix
                 if (mStopEvent.WaitOne(SensorScanLoopMsPeriod))
                 {
                     log(Level.WARNING, "Stopping sensor interface polling");
+                    // counts the try that this stop ends, as the loop's own increment would
+                    i++;
                     break;
                 }
             }
@@ -119,7 +121,7 @@ namespace BraroTix
             // When every try threw, mSimpleSensor is still non-null, so this warning is not
             // logged.
             if (mSimpleSensor == null)
-                log(Level.WARNING, "Sensor interface not found after " + (i + 1) + " tries");
+                log(Level.WARNING, "Sensor interface not found after " + i + " tries");
         }
 
         private void SimpleOrientationChanged(SimpleOrientationSensor sender, SimpleOrientationSensorOrientationChangedEventArgs args)
