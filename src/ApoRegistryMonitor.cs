@@ -37,6 +37,7 @@ namespace BraroTix
         private const int keyQueryValue = 0x0001;
         private const int keyNotify = 0x0010;
         private const int standardRightsRead = 0x00020000;
+        private const int keyWow64_64Key = 0x0100;
 
         private int mNumberOfPresetLiterals = 0;
         private string mCurrentPresetLiteralsRegistryValue = null;
@@ -250,19 +251,19 @@ namespace BraroTix
         {
             // Open Registry Key
             IntPtr regKeyHandle;
-            // Opened with notify rights, which RegNotifyChangeKeyValue needs on this handle.
+            // Opened with notify rights, which RegNotifyChangeKeyValue needs on this handle, and
+            // in the same registry view as mRegistryKey, so a 32-bit process watches the key it reads.
             int res = NativeMethods.RegOpenKeyEx(mRegHive, settingsRegistryKeyPath,
-                0, standardRightsRead | keyQueryValue | keyNotify, out regKeyHandle);
+                0, standardRightsRead | keyQueryValue | keyNotify | (Environment.Is64BitOperatingSystem ? keyWow64_64Key : 0), out regKeyHandle);
 
             if (res != 0)
             {
                 throw new Win32Exception(res);
             }
 
+            AutoResetEvent eventRegistryChanged = new AutoResetEvent(false);
             try
             {
-                AutoResetEvent eventRegistryChanged = new AutoResetEvent(false);
-
                 //WaitHandle.WaitAny returns the index of the set event.
                 WaitHandle[] waitHandles = { mEventTerminate, eventRegistryChanged };
 
@@ -293,12 +294,13 @@ namespace BraroTix
             }
             finally
             {
-                // Always closes the native handle, whether the loop ended by stop or by an
-                // exception.
+                // Always closes the native handle and then the event it signals, whether the loop
+                // ended by stop or by an exception.
                 if (regKeyHandle != IntPtr.Zero)
                 {
                     NativeMethods.RegCloseKey(regKeyHandle);
                 }
+                eventRegistryChanged.Dispose();
             }
         }
 
@@ -317,6 +319,7 @@ namespace BraroTix
                 if (disposing)
                 {
                     mEventTerminate.Dispose();
+                    mRegistryKey.Dispose();
                 }
                 mDisposed = true;
             }

@@ -66,8 +66,9 @@ namespace BraroTix
             }
 
             mThread = null;
-            // The OrientationChanged handler is not detached here, so the sensor object can still
-            // raise events.
+            // Detached so the stopped monitor gets no more changes and a restart attaches it once.
+            if (mSimpleSensor != null)
+                mSimpleSensor.OrientationChanged -= SimpleOrientationChanged;
             mSimpleSensor = null;
         }
 
@@ -103,6 +104,8 @@ namespace BraroTix
                     }
                     catch (System.Exception e)
                     {
+                        // detached again, so the retry does not attach the handler a second time
+                        mSimpleSensor.OrientationChanged -= SimpleOrientationChanged;
                         log(Level.INFO, "Ignoring exception when configuring Sensor interface: " + e.ToString());
                     }
                 }
