@@ -91,10 +91,10 @@ namespace BraroTix
             RegistryHive registryHive = adminRightsAreRequired ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
             // Picks the native registry view so a 32-bit process does not read the redirected
             // 32-bit copy on 64-bit Windows.
-            RegistryView registrtView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+            RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
             try
             {
-                mRegistryKey = RegistryKey.OpenBaseKey(registryHive, registrtView).OpenSubKey(settingsRegistryKeyPath);
+                mRegistryKey = RegistryKey.OpenBaseKey(registryHive, registryView).OpenSubKey(settingsRegistryKeyPath);
             }
             catch (Exception e)
             {
