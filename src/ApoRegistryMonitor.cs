@@ -169,7 +169,7 @@ namespace BraroTix
             // The registry index is zero-based over the parsed names; with 2 names the count is 3,
             // so 0 to 1 map to 1 to 2 and 2 or more map to Undefined.
             if (currentPresetValue >= mNumberOfPresetLiterals - 1)
-                return (uint)undefinedPresetIndex;
+                return undefinedPresetIndex;
 
             // register value is zero-based whereas ApoPresetLiterals starts at one
             return currentPresetValue + 1;

@@ -28,7 +28,7 @@ namespace BraroTix
         private ILogger mLogger;
         private bool mDisposed;
 
-        public OrientationSystemState(ILogger logger, IntelStateMonitor.IStateObserver observer)
+        public OrientationSystemState(ILogger logger, IStateObserver observer)
             : base(
                  "DeviceOrientation",
                  new string[] { SimpleOrientation.NotRotated.ToString(),
@@ -38,7 +38,7 @@ namespace BraroTix
                                 SimpleOrientation.Faceup.ToString(),
                                 SimpleOrientation.Facedown.ToString() },
                  observer,
-                 (uint)(int)SimpleOrientation.NotRotated
+                 (uint)SimpleOrientation.NotRotated
              )
         {
             mLogger = logger;
@@ -48,7 +48,7 @@ namespace BraroTix
         protected override void OnTimeFilteredMonitorStart()
         {
             // Sensor lookup runs on its own thread so a slow or absent sensor never blocks start.
-            mThread = new System.Threading.Thread(InstantiateSensorHandler);
+            mThread = new Thread(InstantiateSensorHandler);
             mThread.Start();
         }
 
