@@ -152,7 +152,7 @@ namespace BraroTix
             var currentPresetNames = currentPresetLiteralsRegistryValue.Split(new char[] { ';' },
                 StringSplitOptions.RemoveEmptyEntries).ToList();
             // prepend with undefined preset name
-            currentPresetNames.Insert(0, undefinedPresetLiteral);
+            currentPresetNames.Insert(undefinedPresetIndex, undefinedPresetLiteral);
 
             mNumberOfPresetLiterals = currentPresetNames.Count;
             mCurrentPresetNames = currentPresetNames.ToArray();
